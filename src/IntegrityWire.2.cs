@@ -12,7 +12,7 @@ namespace ModSyncChecker
     /// strings and session reports as deflate-compressed UTF-8. Parsers reject any deviation and
     /// leave the out value null.
     /// </summary>
-    internal static class IntegrityWire
+    static partial class IntegrityWire
     {
         /// <summary>
         /// Parsers compare this against the header as an invariant-culture string, so peers on a
@@ -24,26 +24,6 @@ namespace ModSyncChecker
         /// Cap on decompressed report size, 8 * 1024 * 1024 = 8,388,608 bytes.
         /// </summary>
         private const int MaxReportBytes = 8 * 1024 * 1024;
-
-        internal sealed class SnapshotData
-        {
-            internal long Epoch;
-            internal int Sequence;
-            internal readonly List<SnapshotPlayerData> Players = new List<SnapshotPlayerData>();
-        }
-
-        internal sealed class SnapshotPlayerData
-        {
-            internal int ActorNumber;
-            internal string Nickname;
-            internal PlayerIntegrityState State;
-            internal string Summary;
-            internal int MissingCount;
-            internal int ExtraCount;
-            internal int VersionCount;
-            internal int ContentCount;
-            internal List<IntegrityDifference> Differences;
-        }
 
         internal sealed class SessionReportData
         {
@@ -88,10 +68,10 @@ namespace ModSyncChecker
                     {
                         IntegrityDifference d = p.Differences[j];
                         text.Append(Escape(d.Type.ToWireString())).Append('|')
-                            .Append(Escape(d.Fingerprint)).Append('|')
-                            .Append(Escape(d.ModName)).Append('|')
+                            .Append(Escape(d.Guid)).Append('|')
+                            .Append(Escape(d.Name)).Append('|')
                             .Append(Escape(d.HostVersion)).Append('|')
-                            .Append(Escape(d.PlayerVersion)).Append('\n');
+                            .Append(Escape(d.ClientVersion)).Append('\n');
                     }
                 }
             }
@@ -163,10 +143,10 @@ namespace ModSyncChecker
                     f = Fields(lines[i++]);
                     if (f.Length != 5 || !IntegrityDifferenceExtensions.TryParse(Unescape(f[0]), out d.Type))
                         return false;
-                    d.Fingerprint = Unescape(f[1]);
-                    d.ModName = Unescape(f[2]);
+                    d.Guid = Unescape(f[1]);
+                    d.Name = Unescape(f[2]);
                     d.HostVersion = Unescape(f[3]);
-                    d.PlayerVersion = Unescape(f[4]);
+                    d.ClientVersion = Unescape(f[4]);
                     p.Differences.Add(d);
                 }
                 // Fewer lines than the declared difference count rejects the snapshot.
@@ -186,7 +166,7 @@ namespace ModSyncChecker
 
         /// <summary>
         /// Header carries 8 fields. EntryCount is sent separately from the number of entry lines,
-        /// and the parser checks it against the value Sha256.ComputeTopLevel derives from those
+        /// and the parser checks it against the value HashUtil.ComputeTopLevel derives from those
         /// lines.
         /// </summary>
         internal static byte[] BuildSessionReport(SessionReportData data)
@@ -276,8 +256,8 @@ namespace ModSyncChecker
             // both agree with the lines, with hex compared case-insensitively, or the report is
             // dropped.
             ModIntegrityEntry[] fallback = new ModIntegrityEntry[value.Entries.Count];
-            int saved = Sha256.ComputeTopLevel(value.Entries.ToArray(), fallback, true);
-            if (saved != entryCount || !string.Equals(Sha256.FormatHex(Sha256.Compute(fallback, saved)), fingerprint, StringComparison.OrdinalIgnoreCase))
+            int saved = HashUtil.ComputeTopLevel(value.Entries.ToArray(), fallback, true);
+            if (saved != entryCount || !string.Equals(HashUtil.ToHex(HashUtil.Compute(fallback, saved)), fingerprint, StringComparison.OrdinalIgnoreCase))
                 return false;
             data = value;
             return true;

@@ -13,7 +13,7 @@ namespace ModSyncChecker
     /// but readers reject strings that are too long. Each send limit must therefore stay at or
     /// below the matching read limit.
     /// </summary>
-    public static class IntegrityWire
+    public static partial class IntegrityWire
     {
         /// <summary>
         /// Decoded form of event 182, a client's reply to a manifest request.

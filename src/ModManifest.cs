@@ -3,13 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace ModSyncChecker {
-    public enum IntegrityDifferenceType {
-        Missing,
-        Extra,
-        VersionMismatch,
-        ContentMismatch
-    }
-
     public sealed class IntegrityDifference {
         internal IntegrityDifferenceType Type;
         internal string Guid;

@@ -43,7 +43,7 @@ namespace ModSyncChecker {
                 var snapshots = new List<PluginSnapshot>();
                 HashSet<string> ignoredGuids = _config.GetIgnoredGuids();
                 string[] ignoredNames = _config.GetIgnoredNameFragments();
-                foreach (PluginInfo pluginInfo in Chainloader.PluginInfos.Values) {
+                foreach (BepInEx.PluginInfo pluginInfo in Chainloader.PluginInfos.Values) {
                     if (pluginInfo == null || pluginInfo.Metadata == null) continue;
                     string guid = pluginInfo.Metadata.GUID ?? string.Empty;
                     string name = pluginInfo.Metadata.Name ?? string.Empty;

@@ -372,6 +372,43 @@ namespace ModSyncChecker
             return false;
         }
 
+        // Collector: make the snapshot list follow the host rules, then add the loose DLLs.
+        internal static void Prefix_Collect(ref IReadOnlyList<ModManifestCollector.PluginSnapshot> snapshots)
+        {
+            List<ModManifestCollector.PluginSnapshot> list = new List<ModManifestCollector.PluginSnapshot>();
+            long maxBytes = Math.Max(1, HostMaxFileSizeMB) * 1024L * 1024L;
+            foreach (ModManifestCollector.PluginSnapshot snap in snapshots)
+            {
+                // EnsureStarted took these from the local settings; the host's rules win while
+                // they are overridden.
+                if (HasHostRuleOverride)
+                {
+                    if (snap.IsResource && !HostEnableExtra) continue;
+                    if (snap.IsResource) snap.MaxHashBytes = maxBytes;
+                    if (HostIgnoreSelf && string.Equals(snap.Guid, "com.codex.modsyncchecker", StringComparison.OrdinalIgnoreCase)) continue;
+                }
+                list.Add(snap);
+            }
+
+            // Files already listed count as seen, so no file enters the manifest twice.
+            HashSet<string> seenPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (ModManifestCollector.PluginSnapshot snap in list)
+            {
+                if (string.IsNullOrEmpty(snap.Location)) continue;
+                try { seenPaths.Add(Path.GetFullPath(snap.Location)); }
+                catch { }
+            }
+            HashSet<string> ignGuids = _localConfig != null ? _localConfig.GetIgnoredGuids() : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            string[] ignFrags = _localConfig != null ? _localConfig.GetIgnoredNameFragments() : new string[0];
+            AddExtraDllDir(list, seenPaths, Paths.PatcherPluginPath, "patcher:", "[Patcher] ", ignGuids, ignFrags);
+            if (Paths.DllSearchPaths != null)
+            {
+                foreach (string dir in Paths.DllSearchPaths)
+                    AddExtraDllDir(list, seenPaths, dir, "dll:", "[DLL] ", ignGuids, ignFrags);
+            }
+            snapshots = list;
+        }
+
         // ------------------------------------------------------------------
         // Helpers
         // ------------------------------------------------------------------

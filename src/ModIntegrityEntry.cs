@@ -1,0 +1,12 @@
+namespace ModSyncChecker
+{
+    /// <summary>
+    /// One entry line of a session report (IntegrityWire.2.cs).
+    /// </summary>
+    public sealed class ModIntegrityEntry
+    {
+        internal string Fingerprint { get; set; }
+        internal string Name { get; set; }
+        internal string Version { get; set; }
+    }
+}
