@@ -102,10 +102,10 @@ namespace ModSyncChecker
             if (string.IsNullOrEmpty(text)) return false;
             lines = text.Split('\n');
             h = Fields(lines[0]);
-            if (h.Length != 7 || h[0] != Signature || h[1] != WireVersion.ToString(CultureInfo.InvariantCulture) || h[2] != "S")
+            if (h.Length != 6 || h[0] != Signature || h[1] != WireVersion.ToString(CultureInfo.InvariantCulture) || h[2] != "S")
                 return false;
 
-            if (!int.TryParse(h[6], NumberStyles.Integer, CultureInfo.InvariantCulture, out count) || count < 0 || count > 128)
+            if (!int.TryParse(h[5], NumberStyles.Integer, CultureInfo.InvariantCulture, out count) || count < 0 || count > 128)
                 return false;
             value = new SnapshotData();
             if (!long.TryParse(h[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out value.Epoch)) return false;

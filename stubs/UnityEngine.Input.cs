@@ -3,7 +3,6 @@
 // or changes (title, text, numbered buttons), not every frame.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
