@@ -394,18 +394,13 @@ namespace ModSyncChecker
             HashSet<string> seenPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (ModManifestCollector.PluginSnapshot snap in list)
             {
-                if (string.IsNullOrEmpty(snap.Location)) continue;
-                try { seenPaths.Add(Path.GetFullPath(snap.Location)); }
-                catch { }
+                if (!string.IsNullOrEmpty(snap.Location)) seenPaths.Add(Path.GetFullPath(snap.Location));
             }
-            HashSet<string> ignGuids = _localConfig != null ? _localConfig.GetIgnoredGuids() : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            string[] ignFrags = _localConfig != null ? _localConfig.GetIgnoredNameFragments() : new string[0];
+            HashSet<string> ignGuids = _localConfig.GetIgnoredGuids();
+            string[] ignFrags = _localConfig.GetIgnoredNameFragments();
             AddExtraDllDir(list, seenPaths, Paths.PatcherPluginPath, "patcher:", "[Patcher] ", ignGuids, ignFrags);
-            if (Paths.DllSearchPaths != null)
-            {
-                foreach (string dir in Paths.DllSearchPaths)
-                    AddExtraDllDir(list, seenPaths, dir, "dll:", "[DLL] ", ignGuids, ignFrags);
-            }
+            foreach (string dir in Paths.DllSearchPaths)
+                AddExtraDllDir(list, seenPaths, dir, "dll:", "[DLL] ", ignGuids, ignFrags);
             snapshots = list;
         }
 

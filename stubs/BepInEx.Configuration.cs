@@ -76,7 +76,7 @@ namespace BepInEx.Configuration
         internal ConfigDefinition Definition;
         internal ConfigDescription Description;
         internal object DefaultValue;
-        internal abstract object BoxedValue { get; set; }
+        internal abstract object BoxedValue { get; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -93,11 +93,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal override object BoxedValue
-        {
-            get { return Value; }
-            set { Value = (T)value; }
-        }
+        internal override object BoxedValue { get { return Value; } }
     }
 
     public sealed class ConfigFile

@@ -19,7 +19,6 @@ namespace UnityEngine
 
         public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.x + b.x, a.y + b.y); }
         public static implicit operator Vector2(Vector3 value) { return new Vector2(value.x, value.y); }
-        public static implicit operator Vector3(Vector2 value) { return new Vector3(value.x, value.y, 0f); }
     }
 
     public struct Vector3

@@ -155,11 +155,7 @@ namespace UnityEngine
         internal readonly List<Transform> Children = new List<Transform>();
         private Transform _parent;
 
-        public Transform parent
-        {
-            get { return _parent; }
-            set { SetParent(value, true); }
-        }
+        public Transform parent { get { return _parent; } }
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
