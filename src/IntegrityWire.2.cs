@@ -212,9 +212,12 @@ namespace ModSyncChecker
             ModIntegrityEntry entry;
             string decoded;
 
-            // DecompressUtf8 returns null when output would pass MaxReportBytes.
+            // DecompressUtf8 returns null when output would pass MaxReportBytes; corrupt deflate
+            // data and invalid UTF-8 throw, and fail the parse the same way.
             if (bytes == null) return false;
-            decoded = DecompressUtf8(bytes);
+            try { decoded = DecompressUtf8(bytes); }
+            catch (InvalidDataException) { return false; }
+            catch (DecoderFallbackException) { return false; }
             if (decoded == null) return false;
             lines = decoded.Split('\n');
             if (lines.Length == 0) return false;

@@ -197,9 +197,10 @@ namespace ModSyncChecker {
                 string relativePath = MakeRelativePath(root, file).Replace('\\', '/');
                 ResourcePackageInfo package = ReadNearbyPackageInfo(root, file);
                 string fileName = Path.GetFileName(file);
-                // The GUID uses the package name and file name, not the path. Two same-named files
-                // in one package share a GUID and make TryCreate fail.
-                string packageName = string.IsNullOrEmpty(package.Name) ? fileName : package.Name + "/" + fileName;
+                // The GUID uses the package name and the file's path inside the package, not the
+                // package's folder name; without a package name it uses the path under plugins.
+                string packageName = string.IsNullOrEmpty(package.Name) ? relativePath
+                    : package.Name + "/" + MakeRelativePath(package.Directory, file).Replace('\\', '/');
                 string guid = "resource:" + packageName.ToLowerInvariant();
                 // Long names are replaced by a text hash: "resource:" plus 64 hex digits is 73
                 // characters, under the 128 limit.
@@ -208,7 +209,7 @@ namespace ModSyncChecker {
                 }
                 string directoryName = new DirectoryInfo(Path.GetDirectoryName(file)).Name;
                 // Without a package name the display uses the folder name, while the GUID uses
-                // only the file name.
+                // the path under plugins.
                 string displayPackageName = string.IsNullOrEmpty(package.Name) ? directoryName : package.Name;
                 string displayName = "[资源] " + displayPackageName + "/" + fileName;
                 if (ignoredGuids.Contains(guid)) continue;
@@ -250,6 +251,7 @@ namespace ModSyncChecker {
                         Match version = Regex.Match(text, "\"(?:version_number|versionNumber)\"\\s*:\\s*\"([^\"]+)\"", RegexOptions.IgnoreCase);
                         if (name.Success) info.Name = name.Groups[1].Value;
                         if (version.Success) info.Version = version.Groups[1].Value;
+                        info.Directory = directory;
                         // Stops at the first readable manifest.json even if neither field matched.
                         // An unreadable one lets the walk continue upward.
                         return info;
@@ -289,6 +291,7 @@ namespace ModSyncChecker {
         internal sealed class ResourcePackageInfo {
             internal string Name;
             internal string Version;
+            internal string Directory;
         }
 
         internal sealed class CollectionResult {

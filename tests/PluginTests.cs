@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -62,6 +63,9 @@ namespace ModSyncChecker.Tests
             GameFolder folder = new GameFolder("[资源校验]", "最大哈希文件MB = 1", "[忽略规则]", "忽略名称关键词 = Skip", "忽略本插件 = false")
                 .Add("BepInEx/plugins/Pack/manifest.json", "{\"name\":\"CoolPack\",\"version_number\":\"1.2.0\"}")
                 .Add("BepInEx/plugins/Pack/Sub/a.repobundle", "a")
+                .Add("BepInEx/plugins/Pack/a.repobundle", "same name, other folder")
+                .Add("BepInEx/plugins/One/b.bundle", "b")
+                .Add("BepInEx/plugins/Two/b.bundle", "same name, no manifest")
                 .Add("BepInEx/plugins/Pack/big.bundle", new string('x', 1536 * 1024))
                 .Add("BepInEx/plugins/Pack/readme.txt", "not a resource")
                 .Add("BepInEx/plugins/SkipPack/s.repobundle", "ignored by name")
@@ -74,12 +78,13 @@ namespace ModSyncChecker.Tests
                 collector.EnsureReadyBlocking();
                 Dictionary<string, ModManifestEntry> entries = collector.Result.Entries.ToDictionary(x => x.Guid);
                 Assert.Equal(
-                    new[] { "com.codex.modsyncchecker", "dll:game.dll", "patcher:loose.dll", "resource:coolpack/a.repobundle", "resource:coolpack/big.bundle" },
+                    new[] { "com.codex.modsyncchecker", "dll:game.dll", "patcher:loose.dll", "resource:coolpack/a.repobundle", "resource:coolpack/big.bundle",
+                        "resource:coolpack/sub/a.repobundle", "resource:one/b.bundle", "resource:two/b.bundle" },
                     entries.Keys.OrderBy(x => x, StringComparer.Ordinal));
                 Assert.Equal("1.2.23", entries["com.codex.modsyncchecker"].Version);
                 Assert.StartsWith("sha256:", entries["com.codex.modsyncchecker"].ContentHash);
-                Assert.Equal("[资源] CoolPack/a.repobundle", entries["resource:coolpack/a.repobundle"].Name);
-                Assert.Equal("1.2.0", entries["resource:coolpack/a.repobundle"].Version);
+                Assert.Equal("[资源] CoolPack/a.repobundle", entries["resource:coolpack/sub/a.repobundle"].Name);
+                Assert.Equal("1.2.0", entries["resource:coolpack/sub/a.repobundle"].Version);
                 Assert.Equal("size-only:" + 1536 * 1024, entries["resource:coolpack/big.bundle"].ContentHash);
                 Assert.Equal(HashUtil.ComputeFingerprint(collector.Result.Entries), collector.Result.Fingerprint);
             }
@@ -310,6 +315,12 @@ namespace ModSyncChecker.Tests
             report.EntryCount = 2;
             entries[0].Version = "tampered";
             Assert.False(IntegrityWire.TryParseSessionReport(IntegrityWire.BuildSessionReport(report), out _));
+
+            Assert.False(IntegrityWire.TryParseSessionReport(new byte[] { 0xFF }, out _));
+            MemoryStream invalidUtf8 = new MemoryStream();
+            using (DeflateStream deflate = new DeflateStream(invalidUtf8, CompressionMode.Compress, true))
+                deflate.Write(new byte[] { 0xFF }, 0, 1);
+            Assert.False(IntegrityWire.TryParseSessionReport(invalidUtf8.ToArray(), out _));
         }
     }
 }
