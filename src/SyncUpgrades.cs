@@ -441,6 +441,9 @@ namespace ModSyncChecker
                 // hex after the prefix, so the id stays stable and short.
                 string guid = keyGuid.Length <= 128 ? keyGuid : (guidPrefix + Sha256Text(rel.ToLowerInvariant()));
                 string name = namePrefix + rel;
+                // A same-named DLL from an earlier search folder already holds this id and is the
+                // one that loads first, so this one is not added.
+                if (list.Exists(s => s.Guid == guid)) continue;
 
                 // Ignore rules are matched against this final id, in its prefixed lowercase or
                 // hashed form, and against the prefixed display name.

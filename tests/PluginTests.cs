@@ -71,9 +71,11 @@ namespace ModSyncChecker.Tests
                 .Add("BepInEx/plugins/SkipPack/s.repobundle", "ignored by name")
                 .Add("BepInEx/patchers/Loose.dll", "loose")
                 .Add("BepInEx/patchers/SkipMe.dll", "ignored by name")
-                .Add("Managed/Game.dll", "game");
+                .Add("Managed/Game.dll", "game")
+                .Add("Corlib/Game.dll", "same name, earlier search folder");
             using (new Session(folder))
             {
+                BepInEx.Paths.DllSearchPaths = new[] { Path.Combine(folder.Root, "Corlib"), Path.Combine(folder.Root, "Managed") };
                 ModManifestCollector collector = Session.Runtime._collector;
                 collector.EnsureReadyBlocking();
                 Dictionary<string, ModManifestEntry> entries = collector.Result.Entries.ToDictionary(x => x.Guid);
@@ -86,6 +88,7 @@ namespace ModSyncChecker.Tests
                 Assert.Equal("[资源] CoolPack/a.repobundle", entries["resource:coolpack/sub/a.repobundle"].Name);
                 Assert.Equal("1.2.0", entries["resource:coolpack/sub/a.repobundle"].Version);
                 Assert.Equal("size-only:" + 1536 * 1024, entries["resource:coolpack/big.bundle"].ContentHash);
+                Assert.Equal(HashUtil.ComputeFileHash(Path.Combine(folder.Root, "Corlib", "Game.dll")), entries["dll:game.dll"].ContentHash);
                 Assert.Equal(HashUtil.ComputeFingerprint(collector.Result.Entries), collector.Result.Fingerprint);
             }
         }
