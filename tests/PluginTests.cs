@@ -165,7 +165,7 @@ namespace ModSyncChecker.Tests
                 session.Enter(true);
                 session.Raw(false);
                 RawPlayer broken = session.Raw(false);
-                session.RunUntil(() => Session.Runtime._hostState.Get(3) != null, "the host's row for player 3");
+                session.RunUntil(() => broken.Events.Any(x => x.Code == 181), "the host's request to player 3");
                 broken.ToHost(182, 2, "malformed");
                 session.RunUntil(() => Session.RowText(3).StartsWith("[无响应]"), "the unavailable marker");
                 session.Frames(10);
