@@ -1,7 +1,7 @@
 namespace ModSyncChecker
 {
     /// <summary>
-    /// One entry line of a session report (IntegrityWire.2.cs).
+    /// One entry line of a session report (IntegrityWire.Text.cs).
     /// </summary>
     public sealed class ModIntegrityEntry
     {
