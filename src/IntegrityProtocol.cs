@@ -202,7 +202,7 @@ namespace ModSyncChecker
         {
             string value = player.NickName;
             if (string.IsNullOrEmpty(value)) value = "Actor " + player.ActorNumber;
-            return value.Length > 64 ? value.Substring(0, 64) : value;
+            return value.Length > MessageCodes.MaxNicknameLength ? value.Substring(0, MessageCodes.MaxNicknameLength) : value;
         }
     }
 }

@@ -73,9 +73,9 @@ namespace ModSyncChecker
         /// </summary>
         internal static bool SendProtocolHello(string fingerprint, int entryCount)
         {
-            return Raise(180, new object[]{
-                2,
-                Limit(fingerprint, 160),
+            return Raise(MessageCodes.ProtocolHello, new object[]{
+                MessageCodes.ProtocolVersion,
+                Limit(fingerprint, MessageCodes.MaxContentIdLength),
                 entryCount
             }, ToMaster());
         }
@@ -85,19 +85,19 @@ namespace ModSyncChecker
         /// </summary>
         internal static bool SendManifestRequest(int actorNumber, long epoch, string hostFingerprint)
         {
-            return Raise(181, new object[]{
-                2,
+            return Raise(MessageCodes.ManifestRequest, new object[]{
+                MessageCodes.ProtocolVersion,
                 epoch,
-                Limit(hostFingerprint, 160)
+                Limit(hostFingerprint, MessageCodes.MaxContentIdLength)
             }, ToActor(actorNumber));
         }
 
         internal static bool SendManifestReport(int masterActor, long epoch, string fingerprint, int entryCount)
         {
-            return Raise(182, new object[]{
-                2,
+            return Raise(MessageCodes.ManifestReport, new object[]{
+                MessageCodes.ProtocolVersion,
                 epoch,
-                Limit(fingerprint, 160),
+                Limit(fingerprint, MessageCodes.MaxContentIdLength),
                 entryCount
             }, ToActor(masterActor));
         }
@@ -119,15 +119,15 @@ namespace ModSyncChecker
             {
                 ModManifestEntry entry = entries[i];
                 wireEntries[i] = new object[]{
-                    Limit(entry.Guid, 128),
-                    Limit(entry.Name, 256),
-                    Limit(entry.Version, 64),
-                    Limit(entry.ContentHash, 160)
+                    Limit(entry.Guid, MessageCodes.MaxGuidLength),
+                    Limit(entry.Name, MessageCodes.MaxNameLength),
+                    Limit(entry.Version, MessageCodes.MaxVersionLength),
+                    Limit(entry.ContentHash, MessageCodes.MaxContentIdLength)
                 };
             }
 
-            return Raise(183, new object[]{
-                2,
+            return Raise(MessageCodes.ManifestChunk, new object[]{
+                MessageCodes.ProtocolVersion,
                 epoch,
                 index,
                 count,
@@ -139,7 +139,7 @@ namespace ModSyncChecker
         {
             // Capped at 64 players, the reader's limit. Any further players are dropped, not sent
             // in a second event.
-            int playerCount = Math.Min(snapshot.Players.Count, 64);
+            int playerCount = Math.Min(snapshot.Players.Count, MessageCodes.MaxSnapshotPlayers);
             object[] players = new object[playerCount];
             for (int i = 0; i < playerCount; i++)
             {
@@ -149,9 +149,9 @@ namespace ModSyncChecker
                 object[] differences = new object[0];
                 players[i] = new object[]{
                     player.ActorNumber,
-                    Limit(player.Nickname, 64),
+                    Limit(player.Nickname, MessageCodes.MaxNicknameLength),
                     PlayerIntegrityStateExtensions.ToWireString(player.State),
-                    Limit(player.Summary, 512),
+                    Limit(player.Summary, MessageCodes.MaxSummaryLength),
                     differences,
                     player.MissingCount,
                     player.ExtraCount,
@@ -161,7 +161,7 @@ namespace ModSyncChecker
             }
 
             object[] data = new object[]{
-                2,
+                MessageCodes.ProtocolVersion,
                 snapshot.Epoch,
                 snapshot.Sequence,
                 players
@@ -169,13 +169,13 @@ namespace ModSyncChecker
             // A zero or negative actor number broadcasts to ReceiverGroup.All, and that group
             // includes the local client.
             RaiseEventOptions options = actorNumber > 0 ? ToActor(actorNumber) : ToAll();
-            return Raise(184, data, options);
+            return Raise(MessageCodes.IntegritySnapshot, data, options);
         }
 
         internal static bool SendDetailRequest(long epoch, int requestedActorNumber)
         {
-            return Raise(185, new object[]{
-                2,
+            return Raise(MessageCodes.IntegrityDetailRequest, new object[]{
+                MessageCodes.ProtocolVersion,
                 epoch,
                 requestedActorNumber
             }, ToMaster());
@@ -183,7 +183,7 @@ namespace ModSyncChecker
 
         internal static bool SendDetailResponse(SnapshotData snapshot, int actorNumber)
         {
-            int playerCount = Math.Min(snapshot.Players.Count, 64);
+            int playerCount = Math.Min(snapshot.Players.Count, MessageCodes.MaxSnapshotPlayers);
             object[] players = new object[playerCount];
 
             for (int i = 0; i < playerCount; i++)
@@ -194,16 +194,16 @@ namespace ModSyncChecker
                 // cut.
                 int differenceCount = Math.Min(
                     player.Differences.Count,
-                    32);
+                    MessageCodes.MaxSnapshotDifferencesPerPlayer);
                 object[] differences = new object[differenceCount];
                 for (int d = 0; d < differenceCount; d++)
                     differences[d] = ToWireDifference(player.Differences[d]);
 
                 players[i] = new object[]{
                     player.ActorNumber,
-                    Limit(player.Nickname, 64),
+                    Limit(player.Nickname, MessageCodes.MaxNicknameLength),
                     PlayerIntegrityStateExtensions.ToWireString(player.State),
-                    Limit(player.Summary, 512),
+                    Limit(player.Summary, MessageCodes.MaxSummaryLength),
                     differences,
                     player.MissingCount,
                     player.ExtraCount,
@@ -212,8 +212,8 @@ namespace ModSyncChecker
                 };
             }
 
-            return Raise(186, new object[]{
-                2,
+            return Raise(MessageCodes.IntegrityDetailResponse, new object[]{
+                MessageCodes.ProtocolVersion,
                 snapshot.Epoch,
                 snapshot.Sequence,
                 players
@@ -233,10 +233,10 @@ namespace ModSyncChecker
             // Matches the 256-entry ceiling that ManifestChunkAssembler enforces on the combined
             // manifest.
             if (entryCount < 0
-                || entryCount > 256)
+                || entryCount > MessageCodes.MaxManifestEntries)
                 return false;
             string fingerprint = data[2] as string;
-            if (fingerprint == null || fingerprint.Length > 160)
+            if (fingerprint == null || fingerprint.Length > MessageCodes.MaxContentIdLength)
                 return false;
             report = new ManifestReportData{
                 Epoch = epoch,
@@ -254,9 +254,9 @@ namespace ModSyncChecker
                 return false;
             string fingerprint = data[1] as string;
             int entryCount;
-            if (fingerprint == null || fingerprint.Length > 160 || !TryInt(data[2], out entryCount)
+            if (fingerprint == null || fingerprint.Length > MessageCodes.MaxContentIdLength || !TryInt(data[2], out entryCount)
                 || entryCount < 0
-                || entryCount > 256)
+                || entryCount > MessageCodes.MaxManifestEntries)
                 return false;
             hello = new ProtocolHelloData{Fingerprint = fingerprint, EntryCount = entryCount};
             return true;
@@ -278,7 +278,7 @@ namespace ModSyncChecker
             if (data.Length >= 3)
             {
                 hostFingerprint = data[2] as string;
-                if (hostFingerprint == null || hostFingerprint.Length > 160)
+                if (hostFingerprint == null || hostFingerprint.Length > MessageCodes.MaxContentIdLength)
                     return false;
             }
             return true;
@@ -317,14 +317,14 @@ namespace ModSyncChecker
                 return false;
             // Because of this range check, a complete set is exactly count distinct indices.
             if (count < 1
-                || count > 32
+                || count > MessageCodes.MaxManifestChunks
                 || index < 0
                 || index >= count)
                 return false;
 
             object[] wireEntries = data[4] as object[];
             // An empty entry array is allowed, so a chunk may carry no entries.
-            if (wireEntries == null || wireEntries.Length > 10)
+            if (wireEntries == null || wireEntries.Length > MessageCodes.MaxChunkEntries)
                 return false;
 
             List<ModManifestEntry> entries = new List<ModManifestEntry>(wireEntries.Length);
@@ -339,7 +339,8 @@ namespace ModSyncChecker
                 string hash = wire[3] as string;
                 if (guid == null || name == null || version == null || hash == null)
                     return false;
-                if (guid.Length > 128 || name.Length > 256 || version.Length > 64 || hash.Length > 160)
+                if (guid.Length > MessageCodes.MaxGuidLength || name.Length > MessageCodes.MaxNameLength
+                    || version.Length > MessageCodes.MaxVersionLength || hash.Length > MessageCodes.MaxContentIdLength)
                     return false;
                 entries.Add(new ModManifestEntry(guid, name, version, hash));
             }
@@ -365,7 +366,7 @@ namespace ModSyncChecker
             if (!TryLong(data[1], out epoch) || !TryInt(data[2], out sequence))
                 return false;
             object[] wirePlayers = data[3] as object[];
-            if (wirePlayers == null || wirePlayers.Length > 64)
+            if (wirePlayers == null || wirePlayers.Length > MessageCodes.MaxSnapshotPlayers)
                 return false;
 
             SnapshotData result = new SnapshotData{Epoch = epoch, Sequence = sequence};
@@ -384,10 +385,10 @@ namespace ModSyncChecker
                 string summary = wirePlayer[3] as string;
                 object[] wireDifferences = wirePlayer[4] as object[];
                 if (nickname == null || state == null || summary == null || wireDifferences == null
-                    || nickname.Length > 64
-                    || summary.Length > 512
+                    || nickname.Length > MessageCodes.MaxNicknameLength
+                    || summary.Length > MessageCodes.MaxSummaryLength
                     || !PlayerIntegrityStateExtensions.TryParse(state, out PlayerIntegrityState parsedState)
-                    || wireDifferences.Length > 32)
+                    || wireDifferences.Length > MessageCodes.MaxSnapshotDifferencesPerPlayer)
                     return false;
 
                 SnapshotPlayerData player = new SnapshotPlayerData{
@@ -441,12 +442,12 @@ namespace ModSyncChecker
         {
             return new object[]{
                 IntegrityDifferenceExtensions.ToWireString(difference.Type),
-                Limit(difference.Guid, 128),
-                Limit(difference.Name, 256),
-                Limit(difference.HostVersion, 64),
-                Limit(difference.ClientVersion, 64),
-                Limit(difference.HostHash, 160),
-                Limit(difference.ClientHash, 160)
+                Limit(difference.Guid, MessageCodes.MaxGuidLength),
+                Limit(difference.Name, MessageCodes.MaxNameLength),
+                Limit(difference.HostVersion, MessageCodes.MaxVersionLength),
+                Limit(difference.ClientVersion, MessageCodes.MaxVersionLength),
+                Limit(difference.HostHash, MessageCodes.MaxContentIdLength),
+                Limit(difference.ClientHash, MessageCodes.MaxContentIdLength)
             };
         }
 
@@ -532,7 +533,7 @@ namespace ModSyncChecker
         internal static bool IsProtocol(object value)
         {
             int version;
-            return TryInt(value, out version) && version == 2;
+            return TryInt(value, out version) && version == MessageCodes.ProtocolVersion;
         }
 
         /// <summary>

@@ -54,7 +54,7 @@ namespace ModSyncChecker
                 }
                 combined.AddRange(chunkEntries);
                 // Checked per chunk, so an oversized manifest fails without being fully combined.
-                if (combined.Count > 256)
+                if (combined.Count > MessageCodes.MaxManifestEntries)
                 {
                     error = "manifest-too-large";
                     return false;

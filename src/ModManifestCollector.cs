@@ -60,10 +60,10 @@ namespace ModSyncChecker {
                     // file or metadata.
                     Assembly assembly = pluginInfo.Instance != null ? pluginInfo.Instance.GetType().Assembly : null;
                     snapshots.Add(new PluginSnapshot {
-                        Guid = Bound(guid, 128),
-                        Name = Bound(name, 256),
+                        Guid = Bound(guid, MessageCodes.MaxGuidLength),
+                        Name = Bound(name, MessageCodes.MaxNameLength),
                         Version = Bound(pluginInfo.Metadata.Version != null ? pluginInfo.Metadata.Version.ToString() : string.Empty,
-                            64),
+                            MessageCodes.MaxVersionLength),
                         Location = pluginInfo.Location,
                         ModuleVersionId = assembly != null ? assembly.ManifestModule.ModuleVersionId : Guid.Empty,
                         AssemblyFullName = assembly != null ? assembly.FullName : string.Empty,
@@ -167,7 +167,7 @@ namespace ModSyncChecker {
 
             if (plugin.IsResource) return "resource-unreadable";
             if (plugin.ModuleVersionId != Guid.Empty) return "mvid:" + plugin.ModuleVersionId.ToString("D").ToLowerInvariant();
-            return Bound("metadata:" + (plugin.AssemblyFullName ?? string.Empty), 160);
+            return Bound("metadata:" + (plugin.AssemblyFullName ?? string.Empty), MessageCodes.MaxContentIdLength);
         }
 
         internal static string Bound(string value, int maxLength) {
@@ -204,7 +204,7 @@ namespace ModSyncChecker {
                 string guid = "resource:" + packageName.ToLowerInvariant();
                 // Long names are replaced by a text hash: "resource:" plus 64 hex digits is 73
                 // characters, under the 128 limit.
-                if (guid.Length > 128) {
+                if (guid.Length > MessageCodes.MaxGuidLength) {
                     guid = "resource:" + HashUtil.ComputeTextHash(packageName.ToLowerInvariant());
                 }
                 string directoryName = new DirectoryInfo(Path.GetDirectoryName(file)).Name;
@@ -216,9 +216,9 @@ namespace ModSyncChecker {
                 if (ignoredNames.Any(fragment => displayName.IndexOf(fragment, StringComparison.OrdinalIgnoreCase) >= 0)) continue;
 
                 snapshots.Add(new PluginSnapshot {
-                    Guid = Bound(guid, 128),
-                    Name = Bound(displayName, 256),
-                    Version = Bound(package.Version, 64),
+                    Guid = Bound(guid, MessageCodes.MaxGuidLength),
+                    Name = Bound(displayName, MessageCodes.MaxNameLength),
+                    Version = Bound(package.Version, MessageCodes.MaxVersionLength),
                     Location = file,
                     ModuleVersionId = Guid.Empty,
                     AssemblyFullName = string.Empty,

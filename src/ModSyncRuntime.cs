@@ -337,25 +337,25 @@ namespace ModSyncChecker
             {
                 switch (photonEvent.Code)
                 {
-                    case 180:
+                    case MessageCodes.ProtocolHello:
                         if (PhotonNetwork.IsMasterClient && photonEvent.Sender != PhotonNetwork.LocalPlayer.ActorNumber) HandleProtocolHello(photonEvent);
                         break;
-                    case 181:
+                    case MessageCodes.ManifestRequest:
                         if (!PhotonNetwork.IsMasterClient) HandleManifestRequest(photonEvent);
                         break;
-                    case 182:
+                    case MessageCodes.ManifestReport:
                         if (PhotonNetwork.IsMasterClient) HandleManifestReport(photonEvent);
                         break;
-                    case 183:
+                    case MessageCodes.ManifestChunk:
                         if (PhotonNetwork.IsMasterClient) HandleManifestChunk(photonEvent);
                         break;
-                    case 184:
+                    case MessageCodes.IntegritySnapshot:
                         if (!PhotonNetwork.IsMasterClient) HandleSnapshot(photonEvent);
                         break;
-                    case 185:
+                    case MessageCodes.IntegrityDetailRequest:
                         if (PhotonNetwork.IsMasterClient) HandleDetailRequest(photonEvent);
                         break;
-                    case 186:
+                    case MessageCodes.IntegrityDetailResponse:
                         if (!PhotonNetwork.IsMasterClient) HandleDetailResponse(photonEvent);
                         break;
                 }
@@ -445,16 +445,16 @@ namespace ModSyncChecker
         internal void SendManifestChunks(long epoch)
         {
             ModManifest manifest = _collector.Result;
-            int total = (manifest.Entries.Count + 10 - 1) / 10;
+            int total = (manifest.Entries.Count + MessageCodes.MaxChunkEntries - 1) / MessageCodes.MaxChunkEntries;
             if (total == 0) return;
-            if (total > 32)
+            if (total > MessageCodes.MaxManifestChunks)
             {
                 Plugin.Log.LogError("Local manifest is too large to send safely.");
                 return;
             }
             for (int chunk = 0; chunk < total; chunk++)
             {
-                List<ModManifestEntry> entries = manifest.Entries.Skip(chunk * 10).Take(10).ToList();
+                List<ModManifestEntry> entries = manifest.Entries.Skip(chunk * MessageCodes.MaxChunkEntries).Take(MessageCodes.MaxChunkEntries).ToList();
                 IntegrityWire.SendManifestChunk(_masterActor, epoch, chunk, total, entries);
             }
         }

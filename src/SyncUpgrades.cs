@@ -125,7 +125,7 @@ namespace ModSyncChecker
                 // less is never a real player.
                 if (PhotonNetwork.IsMasterClient && actorNumber > 0)
                 {
-                    object[] payload = new object[] { 2 };
+                    object[] payload = new object[] { MessageCodes.ProtocolVersion };
                     RaiseEventOptions opt = new RaiseEventOptions { TargetActors = new[] { actorNumber } };
                     PhotonNetwork.RaiseEvent(ForceKickEventCode, payload, opt, SendOptions.SendReliable);
                 }
@@ -234,7 +234,7 @@ namespace ModSyncChecker
                 {
                     MessageCodes.ProtocolVersion,
                     epoch,
-                    string.IsNullOrEmpty(hostFingerprint) ? "" : (hostFingerprint.Length > 160 ? hostFingerprint.Substring(0, 160) : hostFingerprint),
+                    string.IsNullOrEmpty(hostFingerprint) ? "" : (hostFingerprint.Length > MessageCodes.MaxContentIdLength ? hostFingerprint.Substring(0, MessageCodes.MaxContentIdLength) : hostFingerprint),
                     ruleKey
                 };
                 RaiseEventOptions options = new RaiseEventOptions { TargetActors = new[] { actorNumber } };
@@ -439,7 +439,7 @@ namespace ModSyncChecker
                 string keyGuid = guidPrefix + rel.ToLowerInvariant();
                 // Over 128 characters the lowercased path is replaced by its 64-character SHA-256
                 // hex after the prefix, so the id stays stable and short.
-                string guid = keyGuid.Length <= 128 ? keyGuid : (guidPrefix + Sha256Text(rel.ToLowerInvariant()));
+                string guid = keyGuid.Length <= MessageCodes.MaxGuidLength ? keyGuid : (guidPrefix + Sha256Text(rel.ToLowerInvariant()));
                 string name = namePrefix + rel;
                 // A same-named DLL from an earlier search folder already holds this id and is the
                 // one that loads first, so this one is not added.
@@ -456,9 +456,9 @@ namespace ModSyncChecker
                 catch { }
 
                 ModManifestCollector.PluginSnapshot snap = new ModManifestCollector.PluginSnapshot();
-                snap.Guid = Bound(guid, 128);
-                snap.Name = Bound(name, 256);
-                snap.Version = Bound(version, 64);
+                snap.Guid = Bound(guid, MessageCodes.MaxGuidLength);
+                snap.Name = Bound(name, MessageCodes.MaxNameLength);
+                snap.Version = Bound(version, MessageCodes.MaxVersionLength);
                 snap.Location = full;
                 // Loose files carry no assembly identity. They are flagged as resources with no
                 // byte limit.
