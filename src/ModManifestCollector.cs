@@ -48,7 +48,7 @@ namespace ModSyncChecker {
                     string guid = pluginInfo.Metadata.GUID ?? string.Empty;
                     string name = pluginInfo.Metadata.Name ?? string.Empty;
                     if (_config.IgnoreSelf.Value &&
-                        string.Equals(guid, "com.codex.modsyncchecker", StringComparison.OrdinalIgnoreCase)) {
+                        string.Equals(guid, PluginInfo.Guid, StringComparison.OrdinalIgnoreCase)) {
                         continue;
                     }
                     if (ignoredGuids.Contains(guid)) continue;

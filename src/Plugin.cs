@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace ModSyncChecker
 {
-    [BepInPlugin("com.codex.modsyncchecker", "MOD同步检查器", "1.2.23")]
+    [BepInPlugin(PluginInfo.Guid, PluginInfo.Name, "1.2.23")]
     public sealed class Plugin : BaseUnityPlugin
     {
         internal static ManualLogSource Log;
@@ -26,7 +26,7 @@ namespace ModSyncChecker
                 _runtime.Initialize(configuration);
                 // Uses the plugin GUID as the Harmony id. UnpatchSelf removes only patches made
                 // under this id.
-                _harmony = new Harmony("com.codex.modsyncchecker");
+                _harmony = new Harmony(PluginInfo.Guid);
                 var target = AccessTools.Method(typeof(MenuPageLobby), "ButtonStart");
                 // If ButtonStart is missing, no start gate is installed, but the rest of the
                 // plugin still loads.

@@ -385,7 +385,7 @@ namespace ModSyncChecker
                 {
                     if (snap.IsResource && !HostEnableExtra) continue;
                     if (snap.IsResource) snap.MaxHashBytes = maxBytes;
-                    if (HostIgnoreSelf && string.Equals(snap.Guid, "com.codex.modsyncchecker", StringComparison.OrdinalIgnoreCase)) continue;
+                    if (HostIgnoreSelf && string.Equals(snap.Guid, PluginInfo.Guid, StringComparison.OrdinalIgnoreCase)) continue;
                 }
                 list.Add(snap);
             }
