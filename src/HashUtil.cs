@@ -43,7 +43,7 @@ namespace ModSyncChecker {
         /// entries with no fingerprint are left out, and with skipRepeats so are later repeats of a
         /// fingerprint. Returns how many were copied.
         /// </summary>
-        internal static int ComputeTopLevel(ModIntegrityEntry[] entries, ModIntegrityEntry[] buffer, bool skipRepeats) {
+        internal static int SelectFingerprintEntries(ModIntegrityEntry[] entries, ModIntegrityEntry[] buffer, bool skipRepeats) {
             var seen = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
             int count = 0;
             foreach (ModIntegrityEntry entry in entries

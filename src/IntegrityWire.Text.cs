@@ -166,8 +166,8 @@ namespace ModSyncChecker
 
         /// <summary>
         /// Header carries 8 fields. EntryCount is sent separately from the number of entry lines,
-        /// and the parser checks it against the value HashUtil.ComputeTopLevel derives from those
-        /// lines.
+        /// and the parser checks it against the value HashUtil.SelectFingerprintEntries derives
+        /// from those lines.
         /// </summary>
         internal static byte[] BuildSessionReport(SessionReportData data)
         {
@@ -207,7 +207,7 @@ namespace ModSyncChecker
             int count;
             int entryCount;
             int i;
-            int expected;
+            int entryIndex;
             string[] f;
             ModIntegrityEntry entry;
             string decoded;
@@ -229,13 +229,13 @@ namespace ModSyncChecker
             if (!long.TryParse(h[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out value.Epoch)
                 || !int.TryParse(h[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out value.ActorNumber)) return false;
             fingerprint = Unescape(h[5]);
-            // entryCount is not range-checked here; the comparison with ComputeTopLevel's result
-            // below decides it.
+            // entryCount is not range-checked here; the comparison with SelectFingerprintEntries'
+            // result below decides it.
             if (!int.TryParse(h[6], NumberStyles.Integer, CultureInfo.InvariantCulture, out entryCount)
                 || !int.TryParse(h[7], NumberStyles.Integer, CultureInfo.InvariantCulture, out count)
                 || count < 0 || count > 2048) return false;
             i = 1;
-            for (expected = 0; expected < count && i < lines.Length; expected++)
+            for (entryIndex = 0; entryIndex < count && i < lines.Length; entryIndex++)
             {
                 if (lines[i].Length == 0) break;
                 f = Fields(lines[i++]);
@@ -258,9 +258,9 @@ namespace ModSyncChecker
             // Recompute from the received entries. The header's entryCount and fingerprint must
             // both agree with the lines, with hex compared case-insensitively, or the report is
             // dropped.
-            ModIntegrityEntry[] fallback = new ModIntegrityEntry[value.Entries.Count];
-            int saved = HashUtil.ComputeTopLevel(value.Entries.ToArray(), fallback, true);
-            if (saved != entryCount || !string.Equals(HashUtil.ToHex(HashUtil.Compute(fallback, saved)), fingerprint, StringComparison.OrdinalIgnoreCase))
+            ModIntegrityEntry[] covered = new ModIntegrityEntry[value.Entries.Count];
+            int coveredCount = HashUtil.SelectFingerprintEntries(value.Entries.ToArray(), covered, true);
+            if (coveredCount != entryCount || !string.Equals(HashUtil.ToHex(HashUtil.Compute(covered, coveredCount)), fingerprint, StringComparison.OrdinalIgnoreCase))
                 return false;
             data = value;
             return true;

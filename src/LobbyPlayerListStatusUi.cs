@@ -448,7 +448,7 @@ namespace ModSyncChecker
                 }
             }
 
-            TrackedRow fallbackTarget = null;
+            TrackedRow activeRow = null;
             foreach (TrackedRow tracked in _tracked.Values)
             {
                 if (tracked == null || tracked.ButtonObject == null || tracked.HoverImage == null ||
@@ -456,12 +456,12 @@ namespace ModSyncChecker
                 {
                     continue;
                 }
-                fallbackTarget = tracked;
+                activeRow = tracked;
                 break;
             }
             // No active button exists, so every row stays un-hovered and a click will find no
             // target.
-            if (fallbackTarget == null)
+            if (activeRow == null)
             {
                 return;
             }
@@ -481,8 +481,8 @@ namespace ModSyncChecker
                 {
                     continue;
                 }
-                MenuPage row = tracked.Row != null ? tracked.Row.GetComponentInParent<MenuPage>() : null;
-                if (SemiFunc.UIMouseHover(row, tracked.ButtonRect))
+                MenuPage page = tracked.Row != null ? tracked.Row.GetComponentInParent<MenuPage>() : null;
+                if (SemiFunc.UIMouseHover(page, tracked.ButtonRect))
                 {
                     hoverTarget = tracked;
                     break;

@@ -208,9 +208,9 @@ namespace ModSyncChecker
         internal static string BuildLocalRuleKey()
         {
             if (_localConfig == null) return "";
-            string G = (_localConfig.IgnorePluginGuids.Value ?? "").Trim();
-            string Frag = (_localConfig.IgnoreNameContains.Value ?? "").Trim();
-            string enExtra = _localConfig.EnableExtraFileHashing.Value ? "1" : "0";
+            string guids = (_localConfig.IgnorePluginGuids.Value ?? "").Trim();
+            string fragments = (_localConfig.IgnoreNameContains.Value ?? "").Trim();
+            string extraEnabled = _localConfig.EnableExtraFileHashing.Value ? "1" : "0";
             string ext = (_localConfig.ExtraExtensions.Value ?? "").Trim();
             int maxMB = _localConfig.MaxFileSizeMB.Value;
             string self = _localConfig.IgnoreSelf.Value ? "1" : "0";
@@ -218,7 +218,7 @@ namespace ModSyncChecker
             // them. For example, guids "a,b", fragment "x", extras on, "dll", 512 MB and
             // ignore-self on give a|b-style "a,b|x|1|dll|512|1", with | standing for the
             // separator. A field containing that character would shift the rest.
-            return string.Join("\x1F", new string[] { G, Frag, enExtra, ext, maxMB.ToString(), self });
+            return string.Join("\x1F", new string[] { guids, fragments, extraEnabled, ext, maxMB.ToString(), self });
         }
 
         // Host: include current ignore rules when asking a client to re-hash.
@@ -315,7 +315,7 @@ namespace ModSyncChecker
                 if (!string.IsNullOrEmpty(t)) frags.Add(t);
             }
 
-            bool en = parts[2] == "1";
+            bool extraEnabled = parts[2] == "1";
             HashSet<string> ext = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string rawExt in parts[3].Split(new string[] { "," }, StringSplitOptions.None))
             {
@@ -339,7 +339,7 @@ namespace ModSyncChecker
             // The override flag is set last, after every host field is in place.
             HostIgnoredGuids = guids;
             HostIgnoredFragments = frags.ToArray();
-            HostEnableExtra = en;
+            HostEnableExtra = extraEnabled;
             HostExtraExtensions = ext;
             HostMaxFileSizeMB = maxMB;
             HostIgnoreSelf = self;
