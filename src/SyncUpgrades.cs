@@ -17,10 +17,10 @@ namespace ModSyncChecker
 {
     /// <summary>
     /// Adds:
-    /// 1) MOD MISMATCH auto-kick (host emits ForceKick event -> the kicked client leaves the room)
-    /// 2) Collector upgrade: scan loose DLL files in the Patchers and DLLs folders (honors ignore list).
-    /// 3) Config upgrade: host's verification rules (ignore GUID/name, extensions, size, self) are
-    ///    sent with the manifest request and applied by clients before they report.
+    /// - MOD MISMATCH auto-kick (host emits ForceKick event -> the kicked client leaves the room)
+    /// - Collector: scan loose DLL files in the Patchers and DLLs folders (honors ignore list).
+    /// - Host rule sync: host's verification rules (ignore GUID/name, extensions, size, self) are
+    ///   sent with the manifest request and applied by clients before they report.
     /// </summary>
     public static class SyncUpgrades
     {
@@ -71,7 +71,7 @@ namespace ModSyncChecker
                     postfix: new HarmonyMethod(typeof(SyncUpgrades).GetMethod(nameof(Postfix_LeaveRoomView), BindingFlags.Static | BindingFlags.NonPublic))
                 );
 
-                // Config -> Collector upgrade (host rule sync + apply)
+                // Config -> Collector (host rule sync + apply)
                 harmony.Patch(
                     AccessTools.Method(typeof(IntegrityWire), "SendManifestRequest"),
                     prefix: new HarmonyMethod(typeof(SyncUpgrades).GetMethod(nameof(Prefix_SendManifestRequest), BindingFlags.Static | BindingFlags.NonPublic))
@@ -106,7 +106,7 @@ namespace ModSyncChecker
         }
 
         // ------------------------------------------------------------------
-        // 1) AUTO-KICK
+        // AUTO-KICK
         // ------------------------------------------------------------------
 
         // Intercepts TryKick to also broadcast a ForceLeave event to the target client.
@@ -172,7 +172,7 @@ namespace ModSyncChecker
         }
 
         // ------------------------------------------------------------------
-        // 2) COLLECTOR upgrade + 3) HOST RULE SYNC
+        // COLLECTOR + HOST RULE SYNC
         // ------------------------------------------------------------------
 
         // Leaving the room drops the host rules and restarts the scan under local rules.
